@@ -67,7 +67,7 @@ namespace FirstCutTimelapse.Dialogs
             sb.AppendLine(String.Format("Low memory: {0} reading, {1} processing, {2} deflickering", stats.LowMemoryReading.ToString(), stats.LowMemoryProcessing.ToString(), stats.LowMemoryDeflickering.ToString()));
             
             // Adds one summary line for each entry in StatsList.
-            foreach (var fs in stats.StatsList)
+            foreach (Stats.FormatStats fs in stats.StatsList)
             {
                 sb.AppendLine(fs.ToSummaryString());
             }

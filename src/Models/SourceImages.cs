@@ -18,6 +18,9 @@ namespace FirstCutTimelapse.Models
 			this.Frames = null;
 			this.TemporaryFolder = "";
 		}
+		public SourceImages(string folder) : this(folder, null)
+		{
+		}
 		public SourceImages(string folder, ArrayList files)
 		{
 			_folder = String.Copy(folder);

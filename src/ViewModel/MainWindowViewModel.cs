@@ -428,7 +428,7 @@ namespace FirstCutTimelapse.ViewModel
             if (_mainModel.Images.Frames.Count > 0)
             {
                 if (_mainModel.Images.Frames[0] != null) {
-                    string fn = _mainModel.Opts.InputOpts.InputFolderPath + System.IO.Path.DirectorySeparatorChar + _mainModel.Images.Frames[0].FileName;
+                    string fn = _mainModel.Opts.InputOpts.InputFolderPath + System.IO.Path.DirectorySeparatorChar + ((ImageInfo)_mainModel.Images.Frames[0]).FileName;
                     ReadFirstImage(fn);
                     return;
                 }
@@ -447,7 +447,7 @@ namespace FirstCutTimelapse.ViewModel
         {
             int BitmapWidth = bm.Width;
             int BitmapHeight = this._mainModel.Opts.OutputOpts.AspectHeight(bm.Width);
-            ImageWriter.OverlayBitmap(_mainModel, _mainModel.Images.Frames[0], bm, BitmapHeight);
+            ImageWriter.OverlayBitmap(_mainModel, (ImageInfo)_mainModel.Images.Frames[0], bm, BitmapHeight);
  
         }
 
