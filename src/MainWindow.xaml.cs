@@ -34,7 +34,6 @@ namespace FirstCutTimelapse
             {
                 ShowDaysDialog days = new ShowDaysDialog("", _viewModel.MainModel.trialTicket.DaysRemaining);
                 days.Owner = this;
-                days.MainModel = _viewModel.MainModel;
                 days.ShowDialog();
             }
             // MakeVideoCommand needs the shown main window, so a command-line run starts here.
