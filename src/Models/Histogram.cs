@@ -141,12 +141,12 @@ namespace FirstCutTimelapse.Models
 
             InitHistogramData();
             Size newSize = new Size(bm.Width, bm.Height);
-            // Builds a fractional rectangle from the pixel rectangle's own fields. For X=100,
-            // Width=400, Y=50, Height=200 it gives (0.25, 0.25, 0.75, 0.75).
-            RectangleF rect2 = new RectangleF((float)subRect.X / (float)subRect.Width, 
-                                              (float)subRect.Y/(float)subRect.Height, 
-                                              1 - (float)subRect.X / (float)subRect.Width, 
-                                              1 - (float)subRect.Y / (float)subRect.Height);
+            // Builds a fractional rectangle from the pixel rectangle as shares of the bitmap. On an
+            // 800×400 bitmap, X=100, Width=400, Y=50, Height=200 give (0.125, 0.125, 0.5, 0.5).
+            RectangleF rect2 = new RectangleF((float)subRect.X / (float)bm.Width, 
+                                              (float)subRect.Y/(float)bm.Height, 
+                                              (float)subRect.Width / (float)bm.Width, 
+                                              (float)subRect.Height / (float)bm.Height);
             while (newSize.Width > 640)
             {
                 newSize.Width /= 2;

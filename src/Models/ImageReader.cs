@@ -108,12 +108,13 @@ namespace FirstCutTimelapse.Models
 				try
 				{
 					// A first failure forces a full collection and tries once more; a second
-					// failure is rethrown.
+					// failure is rethrown. GDI+ reads a stream-built bitmap lazily, so a copy that
+					// owns its pixels is returned before the stream is disposed.
 					BitmapEncoder enc = new BmpBitmapEncoder();
 					enc.Frames.Add(BitmapFrame.Create(bitmapImage));
 					enc.Save(outStream);
-					Bitmap bitmap = new Bitmap(outStream);
-					return bitmap;
+					using (Bitmap fromStream = new Bitmap(outStream))
+						return new Bitmap(fromStream);
 				}
 				catch (Exception)
 				{
@@ -124,11 +125,13 @@ namespace FirstCutTimelapse.Models
 						System.GC.Collect();
 						System.GC.WaitForPendingFinalizers();
 
+						// The retry starts from an empty stream, not after the first attempt's bytes.
+						outStream.SetLength(0);
 						BitmapEncoder enc = new BmpBitmapEncoder();
 						enc.Frames.Add(BitmapFrame.Create(bitmapImage));
 						enc.Save(outStream);
-						Bitmap bitmap = new Bitmap(outStream);
-						return bitmap;
+						using (Bitmap fromStream = new Bitmap(outStream))
+							return new Bitmap(fromStream);
 					}
 					catch(Exception)
 					{

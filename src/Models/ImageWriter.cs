@@ -76,6 +76,7 @@ namespace FirstCutTimelapse.Models
 					fontSize = fontSize + 1;
 					f = new Font(opts.FontNameOverlay, fontSize);
 					retVal = graphicsHandle.MeasureString(sampleText, f);
+					f.Dispose();
 				} while (retVal.Width < croppedRect.Width && retVal.Height < croppedRect.Height * opts.FontHeightPercentOverlay / 100);
 				OverlayFontSize = fontSize;
 				// Watermark
@@ -84,14 +85,15 @@ namespace FirstCutTimelapse.Models
 				do
 				{
 					fontSize = fontSize + 1;
-					// The watermark is measured in bold, but only the size is kept.
+					// The watermark is measured in bold, the style OverlayBitmap draws it in.
 					Font f2 = new Font(opts.FontNameWatermark, fontSize, System.Drawing.FontStyle.Bold);
 					retVal = graphicsHandle.MeasureString(sampleText, f2);
+					f2.Dispose();
 
 				} while (retVal.Width < croppedRect.Width && retVal.Height < croppedRect.Height * opts.FontHeighPercentWatermark / 100);
 				WatermarkFontSize = fontSize;
-				// Only the overlay font name is stored, and OverlayBitmap builds both the overlay
-				// font and the watermark font from it.
+				// Only the overlay font name is stored; OverlayBitmap takes the watermark font
+				// name from the options.
 				FontName = opts.FontNameOverlay;
 			}
 		}
@@ -110,7 +112,7 @@ namespace FirstCutTimelapse.Models
 				// static fields read on the next two lines.
 				CalculateFontSize(outputOptions, croppedRect, bm);
 				Font fontDrawStringOverlay = new Font(_fontName, _overlayFontSize);
-				Font fontDrawStringWatermark = new Font(_fontName, _watermarkFontSize);
+				Font fontDrawStringWatermark = new Font(outputOptions.FontNameWatermark, _watermarkFontSize, System.Drawing.FontStyle.Bold);
 
 				string strImage = ".";
 				SizeF retVal = new SizeF(0, 0);
@@ -358,6 +360,8 @@ namespace FirstCutTimelapse.Models
 						g.FillRectangle(solidBrush, rectangle2);
 					}
 				}
+				fontDrawStringOverlay.Dispose();
+				fontDrawStringWatermark.Dispose();
 			}
 
 		}

@@ -77,6 +77,22 @@ namespace FirstCutTimelapse.Tests
             }
         }
 
+        // As ServiceOne measures a fitted frame: only the fitted rectangle of the canvas counts.
+        [Fact]
+        public void PixelSubrectangleIsMeasuredAsAShareOfTheWholeBitmap()
+        {
+            using (var bm = new Bitmap(40, 10))
+            {
+                using (var g = Graphics.FromImage(bm))
+                {
+                    g.Clear(Color.FromArgb(60, 60, 60));
+                    g.FillRectangle(new SolidBrush(Color.FromArgb(100, 100, 100)), 10, 0, 20, 10);
+                    g.FillRectangle(new SolidBrush(Color.FromArgb(200, 200, 200)), 30, 0, 10, 10);
+                }
+                Assert.Equal(100, new Histogram(new ImageInfo(), bm, new Rectangle(10, 0, 20, 10)).meanLuminance);
+            }
+        }
+
         [Fact]
         public void DeflickerKeepsPixelsAtTheTargetAndClampsAt255()
         {
