@@ -355,7 +355,7 @@ namespace FirstCutTimelapse.Options
         private bool _ignoreAppleDoubleFiles;
         /// <summary>
         /// Always true from the constructor. When true, names starting with "._" are left out of
-        /// the local names list in CountFiles.
+        /// the frames and the local names list in CountFiles.
         /// </summary>
         public bool IgnoreAppleDoubleFiles { get { return _ignoreAppleDoubleFiles; } set { _ignoreAppleDoubleFiles = value; } }
 
@@ -687,10 +687,10 @@ namespace FirstCutTimelapse.Options
                         if (IgnoreAppleDoubleFiles == false || !fileInfos[i].Name.StartsWith("._"))
                         {
                             names.Add(fileInfos[i].Name);
+                            // Each kept file gets its index among the kept files, so the frame
+                            // order here is the sort order chosen above.
+                            _sourceImages.AddImage(fileInfos[i], names.Count - 1);
                         }
-                        // Each file gets its index in the sorted array, so the frame order here is
-                        // the sort order chosen above.
-                        _sourceImages.AddImage(fileInfos[i], i);
                     }
                     count = _sourceImages.Frames.Count;
 
@@ -785,8 +785,9 @@ namespace FirstCutTimelapse.Options
                 int i = j - 1;
                 if (i > 0)
                     _inputFolderDisplayName = sp[i] + "\\" + InputFolderName;
+                // A drive root has no parent, so the root itself stands in for it.
                 DirectoryInfo directoryInfo = Directory.GetParent(_inputFolderPath);
-                InputFolderParent = Directory.GetParent(_inputFolderPath).FullName;
+                InputFolderParent = directoryInfo == null ? _inputFolderPath : directoryInfo.FullName;
             }
             else
             {
@@ -913,7 +914,9 @@ namespace FirstCutTimelapse.Options
                     }
                     else
                     {
-                        lastSuffix = Int32.Parse(suffix);
+                        // A digit run too long for Int32, such as a timestamp, is not a frame
+                        // counter, and neither is one in a later name below.
+                        wellOrdered = Int32.TryParse(suffix, out lastSuffix);
                     }
                 }
                 else
@@ -931,7 +934,8 @@ namespace FirstCutTimelapse.Options
                     }
                     if (wellOrdered && !string.IsNullOrEmpty(suffixCandidate))
                     {
-                        int i1 = Int32.Parse(suffixCandidate);
+                        int i1;
+                        wellOrdered = Int32.TryParse(suffixCandidate, out i1);
                         // Records only the first place where a number is not the previous one plus
                         // 1, along with how many numbers were skipped there.
                         if (!gapFound && i1 != (lastSuffix + 1))

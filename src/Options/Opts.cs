@@ -75,10 +75,10 @@ namespace FirstCutTimelapse.Options
         public static string pathName;
 
         private string _temporaryFolder;
-        private static string _alongsideFolder;
-        private static string _alongsideFolderParent;
-        private static string _videoFileName;
-        private static string _videoFilePathName;
+        private string _alongsideFolder;
+        private string _alongsideFolderParent;
+        private string _videoFileName;
+        private string _videoFilePathName;
 
         #endregion fields
 
@@ -307,11 +307,13 @@ namespace FirstCutTimelapse.Options
             bool success = false;
             try
             {
-                FileStream stream = System.IO.File.Create(pathName);
-                XmlSerializer xmlSerializer = new XmlSerializer(typeof(Opts), xmlNameSpace);
+                using (FileStream stream = System.IO.File.Create(pathName))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(typeof(Opts), xmlNameSpace);
 
-                xmlSerializer.Serialize(stream, this);
-                stream.Close();
+                    xmlSerializer.Serialize(stream, this);
+                    stream.Close();
+                }
                 success = true;
 
             }

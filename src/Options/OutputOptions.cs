@@ -171,10 +171,10 @@ namespace FirstCutTimelapse.Options {
         private string _fontNameWatermark;
         public string FontNameWatermark {
             get {
-                return _fontNameOverlay;
+                return _fontNameWatermark;
             }
             set {
-                _fontNameOverlay = value;
+                _fontNameWatermark = value;
                 FirstCutTimelapse.Models.ImageWriter.FontName = _fontNameOverlay;
             }
         }
@@ -238,7 +238,8 @@ namespace FirstCutTimelapse.Options {
             }
             set {
                 // Resets to 25 before checking, so a rejected value leaves 25 rather than the
-                // previous rate.
+                // previous rate; Changed compares against the previous rate.
+                string previousFrameRate = _frameRate;
                 _frameRate = "25"; // default
                int n;
                // Whole numbers from 1 to 120 are kept as typed, e.g. "30"; "0", "-5" or "150" fall
@@ -247,7 +248,7 @@ namespace FirstCutTimelapse.Options {
                {
                    if(n > 0 && n <= 120)
                    {
-                      if(_frameRate != value)
+                      if(previousFrameRate != value)
                       {
                           Changed = true;
                       }
@@ -259,7 +260,7 @@ namespace FirstCutTimelapse.Options {
                     // allow fractions up to 1/9 as framerate 
                     if (value.Length == 3 && value[0] == '1' && value[1] == '/' && value[2] >= '2' && value[2] <='9')
                     {
-                        if(_frameRate != value)
+                        if(previousFrameRate != value)
                         {
                           Changed = true;
                         }
@@ -632,11 +633,7 @@ namespace FirstCutTimelapse.Options {
         }
 
         // Show watermark (kind of a graphic logo...)
-       private static bool _showWatermark = false;
-        /// <summary>
-        /// The backing field is static, so every OutputOptions instance and every clone share one
-        /// value, and each new instance's constructor sets it back to false for all of them.
-        /// </summary>
+       private bool _showWatermark = false;
         public bool ShowWatermark {
             get {
                 return _showWatermark;
@@ -1086,8 +1083,7 @@ namespace FirstCutTimelapse.Options {
         }
         public object Clone() {
             // MemberwiseClone is shallow: the clone shares the four option collections with the
-            // original and keeps the same PropertyChanged subscribers, and ShowWatermark is
-            // static, so it is shared by every instance anyway.
+            // original and keeps the same PropertyChanged subscribers.
             return (OutputOptions) this.MemberwiseClone();
         }
     }

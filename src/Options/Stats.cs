@@ -471,10 +471,12 @@ namespace FirstCutTimelapse.Options
             bool success = false;
             try
             {
-                FileStream stream = System.IO.File.Create(pathName);
-                XmlSerializer xmlSerializer = new XmlSerializer(typeof(Stats), xmlNameSpace);
-                xmlSerializer.Serialize(stream, this);
-                stream.Close();
+                using (FileStream stream = System.IO.File.Create(pathName))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(typeof(Stats), xmlNameSpace);
+                    xmlSerializer.Serialize(stream, this);
+                    stream.Close();
+                }
                 success = true;
             }
             catch (Exception ex)

@@ -33,6 +33,12 @@ namespace FirstCutTimelapse.Tests
                 Assert.True(input.WellOrdered);
                 Assert.Equal("IMG_%04d.jpg", input.Pattern);
                 Assert.Equal(8, input.StartNumber);
+
+                File.WriteAllText(Path.Combine(folder.Path, "._IMG_0013.jpg"), "");
+                input.ScanForFiles();
+                Assert.Equal(5, input.NumberOfFiles);
+                Assert.Equal(new[] { "IMG_0008.jpg", "IMG_0009.jpg", "IMG_0010.jpg", "IMG_0011.jpg", "IMG_0012.jpg" }, Names(input));
+                Assert.Equal(4, ((ImageInfo)input.SourceImages.Frames[4]).Index);
             }
         }
 
@@ -61,6 +67,28 @@ namespace FirstCutTimelapse.Tests
                     folder.Write(n);
                 Assert.False(Scan(folder).WellOrdered);
             }
+        }
+
+        [Fact]
+        public void TimestampNamesTooLongForAnIntAreCountedButNotFfmpegOrdered()
+        {
+            using (var folder = new TestFolder())
+            {
+                foreach (var n in new[] { "cam_20240501120500.jpg", "cam_20240501120000.jpg" })
+                    folder.Write(n);
+                var input = Scan(folder);
+                Assert.Equal(2, input.NumberOfFiles);
+                Assert.Equal(new[] { "cam_20240501120000.jpg", "cam_20240501120500.jpg" }, Names(input));
+                Assert.False(input.WellOrdered);
+            }
+        }
+
+        [Fact]
+        public void RootFolderIsItsOwnParent()
+        {
+            var input = new InputOptions();
+            input.InputFolderPath = "/";
+            Assert.Equal("/", input.InputFolderParent);
         }
 
         [Fact]

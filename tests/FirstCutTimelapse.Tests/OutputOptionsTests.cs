@@ -24,6 +24,26 @@ namespace FirstCutTimelapse.Tests
             Assert.Equal("25", output.FrameRate);
         }
 
+        [Fact]
+        public void FrameRateIsChangedOnlyByADifferentRate()
+        {
+            var output = new OutputOptions();
+            output.FrameRate = "24";
+            Assert.False(output.Changed);
+            output.FrameRate = "25";
+            Assert.True(output.Changed);
+        }
+
+        [Fact]
+        public void WatermarkFontIsKeptApartFromTheOverlayFont()
+        {
+            var output = new OutputOptions();
+            output.FontNameOverlay = "Arial";
+            output.FontNameWatermark = "Verdana";
+            Assert.Equal("Arial", output.FontNameOverlay);
+            Assert.Equal("Verdana", output.FontNameWatermark);
+        }
+
         [Theory]
         [InlineData("120", "120")]
         [InlineData("121", "25")]
