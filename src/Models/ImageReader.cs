@@ -169,7 +169,7 @@ namespace FirstCutTimelapse.Models
 					// all, and the last result is used whatever it is.
 					if ((bitmapImage.Width <= 1) || (bitmapImage.Height <= 1))
 					{
-						LowMemory1++;
+						Interlocked.Increment(ref LowMemory1);
 						if (MemoryAlertSound)
 							SystemSounds.Asterisk.Play();
 						System.GC.Collect();
@@ -178,7 +178,7 @@ namespace FirstCutTimelapse.Models
 						bitmapImage = ReadBitmapImageFromStream(fileName, width);
 						if ((bitmapImage.Width <= 1) || (bitmapImage.Height <= 1))
 						{
-							LowMemory2++;
+							Interlocked.Increment(ref LowMemory2);
 							if (MemoryAlertSound)
 								SystemSounds.Asterisk.Play();
 							System.GC.Collect();
@@ -187,7 +187,7 @@ namespace FirstCutTimelapse.Models
 							bitmapImage = ReadBitmapImageFromStream(fileName, width);
 							if ((bitmapImage.Width <= 1) || (bitmapImage.Height <= 1))
 							{
-								LowMemory3++;
+								Interlocked.Increment(ref LowMemory3);
 								if (MemoryAlertSound)
 									SystemSounds.Exclamation.Play();
 								System.GC.Collect();
@@ -202,7 +202,7 @@ namespace FirstCutTimelapse.Models
 				{
 					// An exception on the first read starts the same retry chain, and exceptions
 					// raised during these retries reach the caller.
-					LowMemory1++;
+					Interlocked.Increment(ref LowMemory1);
 					if (MemoryAlertSound)
 						SystemSounds.Beep.Play();
 					System.GC.Collect();
@@ -211,7 +211,7 @@ namespace FirstCutTimelapse.Models
 
 					if ((bitmapImage.Width <= 1) || (bitmapImage.Height <= 1))
 					{
-						LowMemory2++;
+						Interlocked.Increment(ref LowMemory2);
 						if (MemoryAlertSound)
 							SystemSounds.Asterisk.Play();
 						System.GC.Collect();
@@ -220,7 +220,7 @@ namespace FirstCutTimelapse.Models
 						bitmapImage = ReadBitmapImageFromStream(fileName, width);
 						if ((bitmapImage.Width <= 1) || (bitmapImage.Height <= 1))
 						{
-							LowMemory3++;
+							Interlocked.Increment(ref LowMemory3);
 							if (MemoryAlertSound)
 								SystemSounds.Exclamation.Play();
 							System.GC.Collect();

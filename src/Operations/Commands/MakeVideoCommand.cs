@@ -43,9 +43,8 @@ namespace FirstCutTimelapse.Operations.Commands
             if (nFiles <= 0)
                 return;
             ProgressDialogViewModel viewModel = m_ViewModel.ProgressDialogViewModel;
-            // With nFiles equal to 1 this array is empty, which is why ProgressMax is later held
-            // to at least 1.
-            int[] workList = Enumerable.Range(0, nFiles - 1).ToArray();
+            // One entry per frame, so ProgressMax below is the number of frames.
+            int[] workList = Enumerable.Range(0, nFiles).ToArray();
             viewModel.ClearViewModel();
 
             // track the sizing and position of this window for the likely location of the progress window
@@ -73,14 +72,19 @@ namespace FirstCutTimelapse.Operations.Commands
 
             m_ViewModel.RaiseWorkStartedEvent();
 
-            // ContinueWith with no options runs whether the previous stage completed, faulted or
-            // was cancelled, so every stage runs; ServiceTwo checks MakeVideoCanceled itself. The
-            // last continuation uses the scheduler captured here on the UI thread, so
-            // RaiseWorkEndedEvent runs there.
+            // Each stage first waits on the previous one, which rethrows its fault, so a stage that
+            // throws skips the later ones; ServiceTwo checks MakeVideoCanceled itself. The last
+            // continuation uses the scheduler captured here on the UI thread, so the fault is shown
+            // and RaiseWorkEndedEvent runs there.
             Task.Factory.StartNew(() => ServiceOne.DoWork(workList, viewModel, m_ViewModel.MainModel))
-                .ContinueWith((t) => ServiceTwo.DoWork(workList, viewModel, m_ViewModel.MainModel))
-                .ContinueWith((t) => ServiceThree.DoWork( workList, viewModel, m_ViewModel.MainModel))
-                .ContinueWith((t) => m_ViewModel.RaiseWorkEndedEvent(),
+                .ContinueWith((t) => { t.Wait(); ServiceTwo.DoWork(workList, viewModel, m_ViewModel.MainModel); })
+                .ContinueWith((t) => { t.Wait(); ServiceThree.DoWork( workList, viewModel, m_ViewModel.MainModel); })
+                .ContinueWith((t) =>
+                {
+                    if (t.IsFaulted)
+                        MessageBox.Show(t.Exception.GetBaseException().Message, "FirstCutTimelapse", MessageBoxButton.OK, MessageBoxImage.Error);
+                    m_ViewModel.RaiseWorkEndedEvent();
+                },
                 TaskScheduler.FromCurrentSynchronizationContext());
         }
     }

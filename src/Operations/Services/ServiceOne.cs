@@ -49,7 +49,7 @@ namespace FirstCutTimelapse.Operations.Services
         static ParallelOptions loopOptions = new ParallelOptions();
         /// <summary>
         /// Set by the first worker whose error is raised, so that later failures in other workers
-        /// raise nothing further.
+        /// raise nothing further; DoWork clears it for each run.
         /// </summary>
         static bool _exceptionThrown = false;
         /// <summary>
@@ -84,6 +84,7 @@ namespace FirstCutTimelapse.Operations.Services
             // Cleared at the start so a cancel from an earlier run does not stop
             // ServiceThree.DoWork, which checks this flag before building the video.
             _mainModel.MakeVideoCanceled = false;
+            _exceptionThrown = false;
 
             int width = mainModel.Opts.OutputOpts.Width, height = mainModel.Opts.OutputOpts.Height;
             size = new Size(width, height);
@@ -231,6 +232,9 @@ namespace FirstCutTimelapse.Operations.Services
                 // was cancelled or failed.
                 countdownEvent.Wait();
                 System.Console.WriteLine("Finished.");
+                // A worker that saw the cancel has marked the model; the catch below reports it.
+                if (_mainModel.MakeVideoCanceled)
+                    throw new OperationCanceledException("Cancelled");
 
 
                 // all images processed, proceed
@@ -304,7 +308,7 @@ namespace FirstCutTimelapse.Operations.Services
                         }
                         catch
                         {
-                            LowMemory1++;
+                            Interlocked.Increment(ref LowMemory1);
 
                             // Sound out a warning
                             if (MemoryAlertSound)
@@ -328,7 +332,7 @@ namespace FirstCutTimelapse.Operations.Services
                           }
                           catch (Exception ex2)
                           {
-                              LowMemory2++;
+                              Interlocked.Increment(ref LowMemory2);
                               // Sound out a warning
                               if (MemoryAlertSound)
                               {

@@ -55,8 +55,8 @@ namespace FirstCutTimelapse.Operations.Services
         static ProcessStartInfo videoMakerProcessStartInfo;
         static bool videoMakerAutoPlay = true;
         /// <summary>
-        /// Set true by the monitor when ffmpeg exits and false when the monitor fails; autoplay and
-        /// folder deletion depend on it.
+        /// Cleared by DoWork for each run, set true by the monitor when ffmpeg exits with code 0 and
+        /// false when the monitor fails; autoplay and folder deletion depend on it.
         /// </summary>
         static bool videoCompleted = false;
         static bool deleteTemporaryFolder;
@@ -77,6 +77,9 @@ namespace FirstCutTimelapse.Operations.Services
             // create a temporary folder in which to place the resized and renumbered images that are the
             // inputs to ffmpeg to assemble the final video
             _mainModel = mainModel;
+            // Each run starts with no video made and no error reported.
+            videoCompleted = false;
+            _exceptionThrown = false;
             int width = mainModel.Opts.OutputOpts.Width, height = mainModel.Opts.OutputOpts.Height;
             size = new Size(width, height);
 
@@ -99,6 +102,9 @@ namespace FirstCutTimelapse.Operations.Services
                 // Must run before the monitor thread starts, since it sets the start info, the
                 // output path and multipleFolders.
                 PrepareToMakeVideo(mainModel); // makes the master video
+                // Preparation marks the run cancelled when ffmpeg.exe is missing; nothing is started.
+                if (mainModel.MakeVideoCanceled)
+                    return;
 
                 videoMakerAutoPlay = mainModel.Opts.OutputOpts.AutoPlay;
                 deleteTemporaryFolder = mainModel.Opts.OutputOpts.DeleteTemporaryFolder;
@@ -191,27 +197,30 @@ namespace FirstCutTimelapse.Operations.Services
             // With a single frame the divisor below is zero; float division then gives NaN or
             // infinity instead of throwing, and the bar is never advanced.
             int totalFrames = _mainModel.Images.Frames.Count;
-            using (Process videoMakerProcess = Process.Start(videoMakerProcessStartInfo))
+            using (Process videoMakerProcess = new Process())
             {
                 try
                 {
+                    // Started inside the try, so a failed start is reported and releases the wait.
+                    videoMakerProcess.StartInfo = videoMakerProcessStartInfo;
+                    videoMakerProcess.Start();
                     // Short wait so the process can create its window before MainWindowHandle is
-                    // read.
+                    // read; a process that has already exited has no window to read.
                     Thread.Sleep(200);
-                    IntPtr handle = videoMakerProcess.MainWindowHandle;
+                    IntPtr handle = videoMakerProcess.HasExited ? IntPtr.Zero : videoMakerProcess.MainWindowHandle;
 
                     // With the window option off, the window shrinks to 320 by 240 at an offset of
                     // 660, 240 from the main window's top-left; otherwise it is 1000 by 500 at
                     // 100, 50.
                     if (!_mainModel.Opts.ShowFFMPEGWindow)
                     {
-                        MoveWindow(videoMakerProcess.MainWindowHandle, 
+                        MoveWindow(handle, 
                             (int)_mainModel.leftTop.X + 660, 
                             (int)_mainModel.leftTop.Y + 240, 320, 240, true);
                     }
                     else
                     {
-                        MoveWindow(videoMakerProcess.MainWindowHandle,
+                        MoveWindow(handle,
                             (int)_mainModel.leftTop.X + 100,
                             (int)_mainModel.leftTop.Y + 50, 1000, 500, true);
                     }
@@ -286,8 +295,10 @@ namespace FirstCutTimelapse.Operations.Services
                             }
 
                         }
-                        // Reached only when the loop ends because ffmpeg exited; its exit code is
-                        // not examined.
+                        // Reached only when the loop ends because ffmpeg exited; an exit code
+                        // other than 0 is reported below and leaves the video incomplete.
+                        if (videoMakerProcess.ExitCode != 0)
+                            throw new Exception("ffmpeg exit code " + videoMakerProcess.ExitCode);
                         videoCompleted = true;
                     }
                     catch (OperationCanceledException)
@@ -321,9 +332,10 @@ namespace FirstCutTimelapse.Operations.Services
                 }
                 catch (Exception ex)
                 {
-                    // Covers failures in the window handling before the polling try. The video is
-                    // marked incomplete, the wait is released and the run is treated as cancelled,
-                    // so autoplay and deletion are skipped.
+                    // Covers failures in starting ffmpeg and in the window handling before the
+                    // polling try. The video is marked incomplete, the wait is released unless the
+                    // finally above already did, and the run is treated as cancelled, so autoplay
+                    // and deletion are skipped.
                     if (!_exceptionThrown)
                     {
                         _exceptionThrown = true;
@@ -337,15 +349,17 @@ namespace FirstCutTimelapse.Operations.Services
                             ex);
                     }
                     videoCompleted = false;
-                    countdownEvent.Signal(); _mainModel.MakeVideoCanceled = true;
+                    if (!countdownEvent.IsSet)
+                        countdownEvent.Signal();
+                    _mainModel.MakeVideoCanceled = true;
                 }
             }
         }
 
         /// <summary>
         /// Fills videoMakerProcessStartInfo with the ffmpeg path and command line and records the
-        /// output names. If ffmpeg.exe is missing beside the executable, a message is shown and no
-        /// arguments are set.
+        /// output names. If ffmpeg.exe is missing beside the executable, a message is shown, no
+        /// arguments are set and the run is marked cancelled.
         /// </summary>
         public static void PrepareToMakeVideo(Models.MainModel mainModel)
         {
@@ -365,6 +379,7 @@ namespace FirstCutTimelapse.Operations.Services
             {
                 System.Windows.MessageBox.Show(videoMakerProcessStartInfo.FileName + ".exe",
                     "Video encoding program is missing");
+                mainModel.MakeVideoCanceled = true;
                 return;
             }
 

@@ -4,8 +4,8 @@
  * file is overwritten. DoWork copies options into static fields shared by all workers, then starts
  * up to eight STA threads that split the frames by stride. It waits on a CountdownEvent until each
  * worker has signalled. Workers poll three cancellation flags after each frame and report progress
- * through the UI dispatcher. Once all workers finish, timing and low-memory counters are added to
- * the model's performance statistics.
+ * through the UI dispatcher. Once all workers finish uncancelled, timing and low-memory counters
+ * are added to the model's performance statistics.
  */
 using System;
 using System.Drawing;
@@ -64,6 +64,8 @@ namespace FirstCutTimelapse.Operations.Services
             MainModel mainModel)
         {
             _mainModel = mainModel;
+            // Each run reports its own first worker error.
+            _exceptionThrown = false;
             var w = mainModel.Opts.OutputOpts.Width;
             var h = mainModel.Opts.OutputOpts.Height;
             size = new System.Drawing.Size(w, h);
@@ -166,6 +168,9 @@ namespace FirstCutTimelapse.Operations.Services
 
                     // All done processing
                     System.Console.WriteLine("Finished.");
+                    // A worker that saw the cancel has marked the model; the catch below reports it.
+                    if (_mainModel.MakeVideoCanceled)
+                        throw new OperationCanceledException("Cancelled");
 
                     #region PerformanceStatistics
 
