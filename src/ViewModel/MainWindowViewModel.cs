@@ -495,6 +495,8 @@ namespace FirstCutTimelapse.ViewModel
             {
                 _currentBitmapImage = ImageReader.MakeBitmapImage(bm);
             }
+            // The BitmapImage holds its own copy of the pixels, so the working copy is released.
+            bm.Dispose();
             // A frozen BitmapImage is read-only and can be shared across threads, which is what
             // the CurrentPreview binding receives.
             _currentBitmapImage.Freeze();
@@ -580,6 +582,7 @@ namespace FirstCutTimelapse.ViewModel
                         // Freezing is required here because the image is created on the worker
                         // thread; an unfrozen WPF Freezable cannot be used from the UI thread.
                         _currentBitmapImage.Freeze();
+                        bm.Dispose();
                         this._mainModel.Opts.InputOpts.PreviewLoaded = true;
             }
             catch (Exception exc)
