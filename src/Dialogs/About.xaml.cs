@@ -201,7 +201,7 @@ namespace FirstCutTimelapse.Dialogs
         /// <returns>A collection of <see cref="Assembly"/> attributes (<see cref="NameValueCollection"/>)</returns>
         private NameValueCollection AssemblyAttribs(Assembly a)
         {
-            string strAttribValue;
+            string strAttribShortName;
             string strAttribName;
             string strRealValue;
             NameValueCollection ret = new NameValueCollection();
@@ -215,7 +215,7 @@ namespace FirstCutTimelapse.Dialogs
             foreach (Attribute attrib in a.GetCustomAttributes(false))
             {
                 strAttribName = attrib.GetType().ToString();
-                strAttribValue = reAttributeName.Match(strAttribName).Groups["Name"].ToString();
+                strAttribShortName = reAttributeName.Match(strAttribName).Groups["Name"].ToString();
                 strRealValue = "";
 
                 // Known attribute types are matched by full type name and reduced to their main
@@ -291,9 +291,9 @@ namespace FirstCutTimelapse.Dialogs
 
                 // Names the regex could not extract are skipped, and for repeated names only the
                 // first value is kept.
-                if (strAttribValue != "" && ret[strAttribValue] == null)
+                if (strAttribShortName != "" && ret[strAttribShortName] == null)
                 {
-                    ret.Add(strAttribValue, strRealValue);
+                    ret.Add(strAttribShortName, strRealValue);
                 }
             }
 

@@ -265,7 +265,7 @@ namespace FirstCutTimelapse.Models
                 double weightedTotal, weightTotal, weightedValue;
                 ulong totalCount = 0;
                 ulong totalLumWeight = 0;
-                int woops;
+                int blackPixelCount;
 
                 InitHistogramData();
 
@@ -283,7 +283,7 @@ namespace FirstCutTimelapse.Models
                 weightedTotal = 0;
                 weightTotal = 0;
                 weightedValue = 0;
-                woops = 0;
+                blackPixelCount = 0;
 
 
                 pixelCount = 0;
@@ -345,7 +345,7 @@ namespace FirstCutTimelapse.Models
                         }
                         else
                         {
-                            woops++; // remove black from the calculations
+                            blackPixelCount++; // remove black from the calculations
                         }
                         if (luminanceCount[i] > peakLuminance)
                         {

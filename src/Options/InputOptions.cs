@@ -298,9 +298,9 @@ namespace FirstCutTimelapse.Options
                 // The field is stored before AddFileType runs, so AddFileType's Contains check
                 // finds each split entry already present and does not append it again.
                 _fileTypeString = value;
-                string[] big = _fileTypeString.Split(',');
-                for (int i = 0; i < big.Length; i++) {
-                    AddFileType(big[i]);
+                string[] entries = _fileTypeString.Split(',');
+                for (int i = 0; i < entries.Length; i++) {
+                    AddFileType(entries[i]);
                 }
             }            
         }
@@ -315,9 +315,9 @@ namespace FirstCutTimelapse.Options
             set {
                 Changed = true;
                 _ignoreFileTypeString = value;
-                string[] big = _ignoreFileTypeString.Split(',');
-                for (int i = 0; i < big.Length; i++) {
-                    AddIgnoreFileType(big[i]);
+                string[] entries = _ignoreFileTypeString.Split(',');
+                for (int i = 0; i < entries.Length; i++) {
+                    AddIgnoreFileType(entries[i]);
                 }
             }
         }
@@ -333,10 +333,10 @@ namespace FirstCutTimelapse.Options
             set {
                 Changed = true;
                 _fileOrderString = value;
-                string[] big = _fileOrderString.Split(',');
-                for (int i = 0; i < big.Length; i++)
+                string[] entries = _fileOrderString.Split(',');
+                for (int i = 0; i < entries.Length; i++)
                 {
-                    AddFileOrder(big[i]);
+                    AddFileOrder(entries[i]);
                 }
             }
         }

@@ -182,51 +182,51 @@ namespace FirstCutTimelapse.Operations.Services
                 // the comment on loopOptions requires.
                 if (numThreads >= 8)
                 {
-                    Thread t9 = new Thread(() => ProcessOriginals(7, numThreads, mainModel.Images, viewModel));
-                    t9.SetApartmentState(ApartmentState.STA);
-                    t9.Start();
+                    Thread t7 = new Thread(() => ProcessOriginals(7, numThreads, mainModel.Images, viewModel));
+                    t7.SetApartmentState(ApartmentState.STA);
+                    t7.Start();
                 }
                 if (numThreads >= 7)
                 {
-                    Thread t8 = new Thread(() => ProcessOriginals(6, numThreads, mainModel.Images, viewModel));
-                    t8.SetApartmentState(ApartmentState.STA);
-                    t8.Start();
+                    Thread t6 = new Thread(() => ProcessOriginals(6, numThreads, mainModel.Images, viewModel));
+                    t6.SetApartmentState(ApartmentState.STA);
+                    t6.Start();
                 }
                 if (numThreads >= 6)
                 {
-                    Thread t7 = new Thread(() => ProcessOriginals(5, numThreads, mainModel.Images, viewModel));
-                    t7.SetApartmentState(ApartmentState.STA);
-                    t7.Start();
+                    Thread t5 = new Thread(() => ProcessOriginals(5, numThreads, mainModel.Images, viewModel));
+                    t5.SetApartmentState(ApartmentState.STA);
+                    t5.Start();
                 }
 
                 if (numThreads >= 5)
                 {
-                    Thread t6 = new Thread(() => ProcessOriginals(4, numThreads, mainModel.Images, viewModel));
-                    t6.SetApartmentState(ApartmentState.STA);
-                    t6.Start();
-                }
-                if (numThreads >= 4)
-                {
-                    Thread t5 = new Thread(() => ProcessOriginals(3, numThreads, mainModel.Images, viewModel));
-                    t5.SetApartmentState(ApartmentState.STA);
-                    t5.Start();
-                }
-                if (numThreads >= 3)
-                {
-                    Thread t4 = new Thread(() => ProcessOriginals(2, numThreads, mainModel.Images, viewModel));
+                    Thread t4 = new Thread(() => ProcessOriginals(4, numThreads, mainModel.Images, viewModel));
                     t4.SetApartmentState(ApartmentState.STA);
                     t4.Start();
                 }
-                if (numThreads >= 2)
+                if (numThreads >= 4)
                 {
-                    Thread t3 = new Thread(() => ProcessOriginals(1, numThreads, mainModel.Images, viewModel));
+                    Thread t3 = new Thread(() => ProcessOriginals(3, numThreads, mainModel.Images, viewModel));
                     t3.SetApartmentState(ApartmentState.STA);
                     t3.Start();
                 }
+                if (numThreads >= 3)
+                {
+                    Thread t2 = new Thread(() => ProcessOriginals(2, numThreads, mainModel.Images, viewModel));
+                    t2.SetApartmentState(ApartmentState.STA);
+                    t2.Start();
+                }
+                if (numThreads >= 2)
+                {
+                    Thread t1 = new Thread(() => ProcessOriginals(1, numThreads, mainModel.Images, viewModel));
+                    t1.SetApartmentState(ApartmentState.STA);
+                    t1.Start();
+                }
 
-                Thread t2 = new Thread(() => ProcessOriginals(0, numThreads, mainModel.Images, viewModel));
-                t2.SetApartmentState(ApartmentState.STA);
-                t2.Start();
+                Thread t0 = new Thread(() => ProcessOriginals(0, numThreads, mainModel.Images, viewModel));
+                t0.SetApartmentState(ApartmentState.STA);
+                t0.Start();
 
                 // Blocks this thread until every worker has called Signal, whether it finished,
                 // was cancelled or failed.

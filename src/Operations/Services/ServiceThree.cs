@@ -398,10 +398,10 @@ namespace FirstCutTimelapse.Operations.Services
                         mainModel.Opts.OutputOpts.NumericSuffixLength,
                         mainModel.Opts.OutputOpts.TemporaryFileExtension);
 
-                string[] quotes = temporaryFolder.Split('\\');
-                if(quotes.Length != 0)
+                string[] pathParts = temporaryFolder.Split('\\');
+                if(pathParts.Length != 0)
                 {
-                    videoFileName = quotes[quotes.Length - 1];
+                    videoFileName = pathParts[pathParts.Length - 1];
                 }
                 else
                 {
@@ -413,16 +413,16 @@ namespace FirstCutTimelapse.Operations.Services
 
                 // A rate containing a slash is a fraction such as 1/2 and is passed as -framerate;
                 // any other value goes through -r.
-                string ffmpegDuration = mainModel.Opts.OutputOpts.FrameRate;
+                string ffmpegFrameRate = mainModel.Opts.OutputOpts.FrameRate;
                 string ffmpegArguments;
                 // Without temporary files, ffmpeg reads the originals from the input folder using
                 // the input pattern and start number, and scales them to the output size itself.
                 if (mainModel.Opts.SkipTemporaryFiles)
                 {
-                    if (ffmpegDuration.Contains("/"))
+                    if (ffmpegFrameRate.Contains("/"))
                     {
                         ffmpegArguments = string.Format(@"-framerate {0} -start_number {1} -i ""{2}"" -vf scale={3}:{4} -c:v libx264 -y -pix_fmt yuv420p ""{5}""",
-                        ffmpegDuration,
+                        ffmpegFrameRate,
                         mainModel.Opts.InputOpts.StartNumber,
                         mainModel.Opts.InputOpts.InputFolderPath + Path.DirectorySeparatorChar + mainModel.Opts.InputOpts.Pattern,
                         mainModel.Opts.OutputOpts.Width,
@@ -433,7 +433,7 @@ namespace FirstCutTimelapse.Operations.Services
                     {
                         // ffmpeg -r <frame-rate> -start_number <count> -i %04d.png -c:v libx264 -vf "fps=25,format=yuv420p" out.mp4
                         ffmpegArguments = string.Format(@"-r {0} -start_number {1} -i ""{2}"" -vf scale={3}:{4} -c:v libx264 -y -pix_fmt yuv420p ""{5}""",
-                        ffmpegDuration,
+                        ffmpegFrameRate,
                         mainModel.Opts.InputOpts.StartNumber,
                         mainModel.Opts.InputOpts.InputFolderPath + Path.DirectorySeparatorChar + mainModel.Opts.InputOpts.Pattern,
                         mainModel.Opts.OutputOpts.Width,
@@ -446,11 +446,11 @@ namespace FirstCutTimelapse.Operations.Services
                     // With temporary files, ffmpeg reads the prepared frames from the temporary
                     // folder at their saved size. In every case -y overwrites an existing output
                     // and yuv420p is the pixel format for the H.264 stream.
-                    if (ffmpegDuration.Contains("/"))
+                    if (ffmpegFrameRate.Contains("/"))
                     {
                         // ffmpeg -framerate 1/2 -r 30 ...
                         ffmpegArguments = string.Format(@"-framerate {0} -i ""{1}""  -c:v libx264 -y -pix_fmt yuv420p ""{2}""",
-                            ffmpegDuration,
+                            ffmpegFrameRate,
                         temporaryFolder + Path.DirectorySeparatorChar + nameMasterVideo,
                         videoPathName);
                     }
@@ -458,7 +458,7 @@ namespace FirstCutTimelapse.Operations.Services
                     {
                         // ffmpeg -r frameRate -i fileName -y videoFileName
                         ffmpegArguments = string.Format(@"-r {0} -i ""{1}""  -c:v libx264 -y -pix_fmt yuv420p ""{2}""",
-                            ffmpegDuration,
+                            ffmpegFrameRate,
                         temporaryFolder + Path.DirectorySeparatorChar + nameMasterVideo,
                         videoPathName);
                     }
