@@ -329,10 +329,10 @@ namespace FirstCutTimelapse.Options
             string s = "";
             switch (this.OutputOpts.TemporaryFileLocationInt)
             {
-                case 0:     // a folder that the user selected_
+                case (int)OutputOptions.TemporaryFileLocations.AlwaysIn:     // a folder that the user selected_
                     s = this.OutputOpts.NamedTemporaryFolderParent + '\\' + this.InputOpts.InputFolderName + OutputOpts.TemporaryFolderSuffix;
                     break;
-                case 1:     // alongside the input images
+                case (int)OutputOptions.TemporaryFileLocations.Alongside:     // alongside the input images
                 default:
                     s = this.InputOpts.InputFolderPath + OutputOpts.TemporaryFolderSuffix;
                     break;
@@ -345,14 +345,14 @@ namespace FirstCutTimelapse.Options
             string s = "";
             switch (this.OutputOpts.VideoFileLocationInt)
             {
-                case 0:     // a folder that the user selected_
+                case (int)OutputOptions.VideoFileLocations.AlwaysIn:     // a folder that the user selected_
                     s = this.OutputOpts.NamedVideoFolder;
                     break;
-                case 1:     // folder containing the 'input images' folder
+                case (int)OutputOptions.VideoFileLocations.Alongside:     // folder containing the 'input images' folder
                 default:
                     s = this.InputOpts.InputFolderParent;
                     break;
-                case 2:     // alongside the 'input images' folder
+                case (int)OutputOptions.VideoFileLocations.Within:     // inside the 'input images' folder
                     s = this.InputOpts.InputFolderPath;
                     break;
             }
