@@ -290,7 +290,6 @@ namespace FirstCutTimelapse.Models
                 pixelRedClip = 0;
                 pixelGreenClip = 0;
                 pixelBlueClip = 0;
-                Int32 glx = bmData.Stride;
                 // Get the address of the first line.
                 byte* lineStart = (byte*)bmData.Scan0.ToPointer();
                 for (int y = PixelRectangle.Top; y < PixelRectangle.Bottom; y++)
@@ -594,7 +593,6 @@ namespace FirstCutTimelapse.Models
                     goodLut = BuildLookupTable(meanLuminance, desiredLuminance);
                 }
 
-                Int64 glx = bmData.Stride;
                 // Get the address of the first line.
                 byte* lineStart = (byte*)bmData.Scan0.ToPointer();
                 // Loops over the full bitmap, so every pixel is rewritten.

@@ -88,8 +88,8 @@ namespace FirstCutTimelapse.Models
 			// Each target is (n-1) parts the previous target plus one part the frame's own
 			// luminance, divided by n. With n = 4, frames of 100 and 120 give (3*100 + 120)/4 =
 			// 105, and n = 1 copies each value. Frames must not be empty.
-			double numThisFrame = (double)(smoothingFrames - 1) * 1.0;
-			double sum = (double)(smoothingFrames) * 1.0;
+			double numThisFrame = smoothingFrames - 1;
+			double sum = smoothingFrames;
 			double mean = ((ImageInfo)Frames[0]).Histogram.meanLuminance;
 			((ImageInfo)Frames[0]).Histogram.desiredLuminance = mean;
 			for (int frame = 1; frame < Frames.Count; frame++)

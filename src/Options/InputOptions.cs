@@ -605,8 +605,7 @@ namespace FirstCutTimelapse.Options
         {
             // Shallow copy: the clone shares the collections, the SourceImages object and the
             // PropertyChanged subscribers with the original.
-            InputOptions r = (InputOptions)MemberwiseClone();
-            return r;
+            return MemberwiseClone();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -264,9 +264,8 @@ namespace FirstCutTimelapse.Options
 
                 opts = (Opts)xmlSerializer.Deserialize(stream);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
             }
             finally
             {
@@ -317,9 +316,8 @@ namespace FirstCutTimelapse.Options
                 success = true;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
             }
             return success;
         }

@@ -881,8 +881,6 @@ namespace FirstCutTimelapse.Options {
                // Given an actual width and height of image to fit relative to the aspect ratio,
                // determine how much to expand if any in order to fit it
                // Then center it into x,y coordinates so that it's centered
-               Rectangle imager = new Rectangle(0,0,width, height);
-               Rectangle aspectr = new Rectangle(0,0,Width,Height);
                
                // Compares the shape of the given image with the output canvas of Width by Height;
                // within 1% they count as equal and the whole canvas is returned.
@@ -926,7 +924,6 @@ namespace FirstCutTimelapse.Options {
                // inside that larger area.
                double aspectratio = (double)Width/(double)Height;
 
-               Rectangle aspectr = new Rectangle(0,0,width,height);
                Rectangle imager = new Rectangle(0,0,width,height);
 
                 // Allow for some rounding error by checking for a 1% variation
@@ -1084,7 +1081,7 @@ namespace FirstCutTimelapse.Options {
         public object Clone() {
             // MemberwiseClone is shallow: the clone shares the four option collections with the
             // original and keeps the same PropertyChanged subscribers.
-            return (OutputOptions) this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
     }
 }

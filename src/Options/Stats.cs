@@ -414,9 +414,8 @@ namespace FirstCutTimelapse.Options
                     stats = (Stats)xmlSerializer.Deserialize(statsFileStm);
                     stats.Changed = false;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string s = ex.Message;
                 }
                 finally
                 {
@@ -479,9 +478,8 @@ namespace FirstCutTimelapse.Options
                 }
                 success = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
             }
             this.Changed = false;
             return success;

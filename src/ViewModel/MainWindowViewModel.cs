@@ -445,7 +445,6 @@ namespace FirstCutTimelapse.ViewModel
         /// </summary>
         public void OverlayBitmap(MainModel mainModel, Bitmap bm, bool showCrop, bool showWatermark) 
         {
-            int BitmapWidth = bm.Width;
             int BitmapHeight = this._mainModel.Opts.OutputOpts.AspectHeight(bm.Width);
             ImageWriter.OverlayBitmap(_mainModel, (ImageInfo)_mainModel.Images.Frames[0], bm, BitmapHeight);
  

@@ -118,11 +118,10 @@ namespace FirstCutTimelapse.Operations.Services
                         totalMilliseconds += dwell;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A failed delete is ignored; the folder then still exists, creation is
                     // skipped and the files already in it stay.
-                    string m = ex.Message;
                 }
                 #endregion
             }

@@ -87,9 +87,6 @@ namespace FirstCutTimelapse.Operations.Services
             _imageFormat = _mainModel.Opts.OutputOpts.TemporaryFileImageFormat();
             mainModel.Images.TemporaryFolder = string.Copy(tempFolder);
 
-            ParallelOptions loopOptions = new ParallelOptions();
-            loopOptions.CancellationToken = viewModel.TokenSource.Token;
-
             // Nothing is encoded when the temporary-file phase was cancelled or the dialog has
             // been cancelled.
             if (!mainModel.MakeVideoCanceled && !viewModel.IsCancelled)
@@ -469,7 +466,6 @@ namespace FirstCutTimelapse.Operations.Services
                 videoMakerProcessStartInfo.CreateNoWindow = false;
                 videoMakerProcessStartInfo.UseShellExecute = false;
                 videoMakerProcessStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                string temp = "ffmpeg " + ffmpegArguments;
 
                 videoMakerProcessStartInfo.Arguments = ffmpegArguments;
             }

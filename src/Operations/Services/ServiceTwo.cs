@@ -295,8 +295,6 @@ namespace FirstCutTimelapse.Operations.Services
         /// <param name="viewModel"></param>
         static void DeflickerTemporaryImage(ImageInfo fr, ProgressDialogViewModel viewModel)
         {
-            string tempFilePath = _mainModel.Images.TemporaryFolder;
-            string tempFileName = tempFilePath + Path.DirectorySeparatorChar + fr.TemporaryFileName;
             // Both the image that is read and the one that is written are the final output file,
             // not the temporary file.
             string OutFileName = _mainModel.Opts.OutputPathName(fr.FileName, fr.Index);
