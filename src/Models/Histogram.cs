@@ -265,7 +265,6 @@ namespace FirstCutTimelapse.Models
                 double weightedTotal, weightTotal, weightedValue;
                 ulong totalCount = 0;
                 ulong totalLumWeight = 0;
-                int blackPixelCount;
 
                 InitHistogramData();
 
@@ -283,7 +282,6 @@ namespace FirstCutTimelapse.Models
                 weightedTotal = 0;
                 weightTotal = 0;
                 weightedValue = 0;
-                blackPixelCount = 0;
 
 
                 pixelCount = 0;
@@ -341,10 +339,6 @@ namespace FirstCutTimelapse.Models
                         {
                             luminanceCount[i]++;
                             totalCount++;
-                        }
-                        else
-                        {
-                            blackPixelCount++; // remove black from the calculations
                         }
                         if (luminanceCount[i] > peakLuminance)
                         {
